@@ -217,13 +217,12 @@ namespace SMTPBulkMailer
         {
             try
             {
-                // Lines are split on CRLF, which is what StreamWriter.WriteLine writes here. Only
-                // the text between the first and second bar is read as the value. Unknown keys are
-                // ignored.
+                // Lines are split on CRLF, which is what StreamWriter.WriteLine writes here. All
+                // the text after the first bar is read as the value. Unknown keys are ignored.
                 string[] Lines = File.ReadAllText(SettingsFolder + "\\" + SettingsName + ".sbm").Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string Line in Lines)
                 {
-                    string[] S = Line.Split('|');
+                    string[] S = Line.Split(new char[] { '|' }, 2);
                     if (S[0] == "Server")
                     {
                         txtServer.Text = S[1];
@@ -302,6 +301,18 @@ namespace SMTPBulkMailer
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            // Until the registered flag is written, Register is shown first, and the program
+            // closes when it is closed without registering.
+            if (!File.Exists(Common.AppDataFolder + "\\registered"))
+            {
+                Register frmRegister = new Register();
+                if (frmRegister.ShowDialog() == false)
+                {
+                    Close();
+                    return;
+                }
+            }
+
             LoadSMTPSettings();
         }
 
@@ -443,6 +454,7 @@ namespace SMTPBulkMailer
             mMessage.BodyEncoding = Encoding.UTF8;
             mMessage.SubjectEncoding = Encoding.UTF8;
             mMessage.From = new MailAddress(Common.FromEmail, Common.FromName);
+            mMessage.ReplyToList.Add(new MailAddress(Common.ReplyTo));
             // The shared attachments are added once here. They stay on the reused message unless a
             // row has its own Attachment column, which clears them.
             if (Common.Attachments.Count > 0)
@@ -555,7 +567,7 @@ namespace SMTPBulkMailer
                         // every row would stack another HTML view.
                         mMessage.AlternateViews.Clear();
                         mMessage.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(MailBodyHTML, new System.Net.Mime.ContentType("text/html")));
-                        mMessage.IsBodyHtml = true;
+                        mMessage.IsBodyHtml = false;
                     }
                 }                
 
@@ -895,7 +907,7 @@ namespace SMTPBulkMailer
             string f = ((Image)sender).Tag.ToString();
             // Panels are matched by the full path in Tag, so every panel with that path is
             // removed.
-            for (int i = 0; i < spAttachments.Children.Count; i++)
+            for (int i = spAttachments.Children.Count - 1; i >= 0; i--)
             {
                 StackPanel sp = (StackPanel)spAttachments.Children[i];
                 if (sp.Tag.ToString() == f)
