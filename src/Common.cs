@@ -171,6 +171,8 @@ namespace SMTPBulkMailer
                     returnResult.Result = false;
                     returnResult.Message = e.Message;
                 }
+                msg.Dispose();
+                mailClient.Dispose();
             }
             catch (Exception e)
             {
@@ -189,8 +191,9 @@ namespace SMTPBulkMailer
         public static bool IsValidEmail(string Email)
         {
             //Regex for email validation
-            Regex ItemRegexEmail = new Regex(@"[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?", RegexOptions.IgnoreCase);
-            //Words that are not expected in a genuine email address
+            Regex ItemRegexEmail = new Regex(@"^[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?$", RegexOptions.IgnoreCase);
+            //Words that are not expected in a genuine email address. Each is matched in any case as a
+            //whole word, so a name that only holds one inside it, such as michelle, is still valid
             string[] SpecialWords = { "nomail", "spam", "thank", "dont", "asd", "sdf", "dsf", "abcd", "mailnator", "bulk", "test", "none", "noone", "nothing", "abuse", "hell", "fuck" };
 
             //First check against regex
@@ -199,7 +202,7 @@ namespace SMTPBulkMailer
                 //Then check against special words
                 foreach (string w in SpecialWords)
                 {
-                    if (Email.Contains(w)) return false;
+                    if (Regex.IsMatch(Email, "(?<![a-z])" + w + "(?![a-z])", RegexOptions.IgnoreCase)) return false;
                 }
                 return true;
             }

@@ -576,6 +576,11 @@ namespace SMTPBulkMailer
                 // example, "a.pdf,b.pdf" plus one shared file gives three attachments.
                 if (dr.Table.Columns.Contains("Attachment"))
                 {
+                    // The dropped attachments are disposed so their files are released.
+                    foreach (Attachment a in mMessage.Attachments)
+                    {
+                        a.Dispose();
+                    }
                     mMessage.Attachments.Clear();
                     foreach (string af in dr["Attachment"].ToString().Split(','))
                     {
@@ -640,6 +645,8 @@ namespace SMTPBulkMailer
                 // failed.
                 bwEmailSender.ReportProgress(1, dr);                
             }
+            mMessage.Dispose();
+            smtp.Dispose();
             mMessage = null;
             smtp = null;
         }
@@ -665,6 +672,13 @@ namespace SMTPBulkMailer
             
             Title = "SMTP Bulk Mailer";                        
 
+            // An error thrown outside the per-row catch, such as a missing attachment file, stops
+            // the run. It is shown instead of the success message.
+            if (e.Error != null)
+            {
+                MessageBox.Show("Sending stopped: " + e.Error.Message, "SMTP Bulk Mailer", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             MessageBox.Show("Mails sent. Export the results to see detailed report.", "SMTP Bulk Mailer", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
@@ -792,13 +806,14 @@ namespace SMTPBulkMailer
                             for (int i = 0; i < Common.Recipients.Columns.Count; i++)
                             {
                                 // DBNull cells are written as empty fields. Values containing a
-                                // comma are wrapped in double quotes so they stay one CSV field.
+                                // comma, a double quote or a line break are wrapped in double
+                                // quotes, with their own quotes doubled, so they stay one CSV field.
                                 if (!Convert.IsDBNull(dr[i]))
                                 {
                                     string value = dr[i].ToString();
-                                    if (value.Contains(','))
+                                    if (value.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) >= 0)
                                     {
-                                        value = String.Format("\"{0}\"", value);
+                                        value = String.Format("\"{0}\"", value.Replace("\"", "\"\""));
                                         sw.Write(value);
                                     }
                                     else
@@ -996,6 +1011,7 @@ namespace SMTPBulkMailer
             OleDbConnection objConn = new OleDbConnection(connectionString);
             objConn.Open();
             dt = objConn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
+            objConn.Close();
             if (dt == null)
             {
                 return null;

@@ -70,7 +70,9 @@ namespace SMTPBulkMailer.Tests
         [Theory]
         [InlineData("jane.doe@mail.example", true)]
         [InlineData("jane.doe.mail.example", false)]
-        [InlineData("spammer@mail.example", false)]
+        [InlineData("jane.spam@mail.example", false)]
+        [InlineData("Spam@mail.example", false)]
+        [InlineData("michelle@mail.example", true)]
         public void IsValidEmail_ChecksFormAndSpecialWords(string Email, bool Valid)
         {
             Assert.Equal(Valid, Common.IsValidEmail(Email));
