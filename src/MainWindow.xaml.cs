@@ -29,7 +29,7 @@ namespace SMTPBulkMailer
         private System.Windows.Forms.NotifyIcon TrayIcon = new System.Windows.Forms.NotifyIcon();
 
         private BackgroundWorker bwEmailSender = new BackgroundWorker();
-        private int ProcesssedEmails;
+        private int ProcessedEmails;
         private bool SendingInProgress = false;
 
         public MainWindow()
@@ -213,7 +213,7 @@ namespace SMTPBulkMailer
             ReadSettings = true;
         }
 
-        private void ReadSTPSettings(string SettingsName)
+        private void ReadSMTPSettings(string SettingsName)
         {
             try
             {
@@ -279,7 +279,7 @@ namespace SMTPBulkMailer
                 return;
             }
 
-            ReadSTPSettings(cmbSaved.SelectedItem.ToString());
+            ReadSMTPSettings(cmbSaved.SelectedItem.ToString());
         }
 
         private void imgDeleteSettings_MouseDown(object sender, MouseButtonEventArgs e)
@@ -688,16 +688,16 @@ namespace SMTPBulkMailer
             // up to the full total.
             if (e.ProgressPercentage == 1)
             {
-                ProcesssedEmails = ProcesssedEmails + 1;
+                ProcessedEmails = ProcessedEmails + 1;
             }
             if (e.ProgressPercentage == 2)
             {
-                ProcesssedEmails = ProcesssedEmails + 1;
+                ProcessedEmails = ProcessedEmails + 1;
             }
 
-            this.lblProcessProgress.Content = string.Format("{0}/{1} Processed", ProcesssedEmails.ToString(), Common.Recipients.Rows.Count.ToString());
+            this.lblProcessProgress.Content = string.Format("{0}/{1} Processed", ProcessedEmails.ToString(), Common.Recipients.Rows.Count.ToString());
             // The percentage is over all rows. For example, 3 of 8 processed shows "37.5% done".
-            this.Title = "SMTP Bulk Mailer - " + Math.Round(100.0 * ProcesssedEmails / (Common.Recipients.Rows.Count * 1.0), 2).ToString() + "% done"; 
+            this.Title = "SMTP Bulk Mailer - " + Math.Round(100.0 * ProcessedEmails / (Common.Recipients.Rows.Count * 1.0), 2).ToString() + "% done"; 
         }
 
         private void btnSend_Click(object sender, RoutedEventArgs e)
@@ -750,7 +750,7 @@ namespace SMTPBulkMailer
 
                     // The counter starts at zero on every send. A resumed run counts the earlier
                     // rows again through code 2.
-                    ProcesssedEmails = 0;                   
+                    ProcessedEmails = 0;                   
                     tiSMTP.IsEnabled = false;
                     tiContent.IsEnabled = false;
                     spRecipientButtons.IsEnabled = false;
