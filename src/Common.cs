@@ -34,9 +34,9 @@ namespace SMTPBulkMailer
             
         }
         
-        public EmailListItem(string m_Email)
+        public EmailListItem(string EmailAddress)
         {
-            Email = m_Email;
+            Email = EmailAddress;
             Status = 0;
             Message = "";
             AdditionalFields = new NameValueCollection();

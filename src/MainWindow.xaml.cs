@@ -205,9 +205,9 @@ namespace SMTPBulkMailer
             }
 
             var dirInfo = new DirectoryInfo(SettingsFolder);
-            foreach (var Files in dirInfo.GetFiles("*.sbm"))
+            foreach (var SettingsFile in dirInfo.GetFiles("*.sbm"))
             {
-                cmbSaved.Items.Add(Path.GetFileNameWithoutExtension(Files.Name));
+                cmbSaved.Items.Add(Path.GetFileNameWithoutExtension(SettingsFile.Name));
             }
 
             ReadSettings = true;
@@ -222,44 +222,44 @@ namespace SMTPBulkMailer
                 string[] Lines = File.ReadAllText(SettingsFolder + "\\" + SettingsName + ".sbm").Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string Line in Lines)
                 {
-                    string[] S = Line.Split(new char[] { '|' }, 2);
-                    if (S[0] == "Server")
+                    string[] KeyValue = Line.Split(new char[] { '|' }, 2);
+                    if (KeyValue[0] == "Server")
                     {
-                        txtServer.Text = S[1];
+                        txtServer.Text = KeyValue[1];
                     }
-                    if (S[0] == "Port")
+                    if (KeyValue[0] == "Port")
                     {
-                        txtPort.Text = S[1];
+                        txtPort.Text = KeyValue[1];
                     }
-                    if (S[0] == "SSL")
+                    if (KeyValue[0] == "SSL")
                     {
                         // A value that is not "True" or "False" throws, which ends in the "cannot
                         // be loaded" message. Fields read before that line keep their new values.
-                        chkSSL.IsChecked = Convert.ToBoolean(S[1]);
+                        chkSSL.IsChecked = Convert.ToBoolean(KeyValue[1]);
                     }
-                    if (S[0] == "Auth")
+                    if (KeyValue[0] == "Auth")
                     {
-                        chkAuth.IsChecked = Convert.ToBoolean(S[1]);
+                        chkAuth.IsChecked = Convert.ToBoolean(KeyValue[1]);
                     }
-                    if (S[0] == "User")
+                    if (KeyValue[0] == "User")
                     {
-                        txtSMTPUser.Text = S[1];
+                        txtSMTPUser.Text = KeyValue[1];
                     }
-                    if (S[0] == "Pass")
+                    if (KeyValue[0] == "Pass")
                     {
-                        txtSMTPPassword.Password = S[1];
+                        txtSMTPPassword.Password = KeyValue[1];
                     }
-                    if (S[0] == "FromName")
+                    if (KeyValue[0] == "FromName")
                     {
-                        txtFromName.Text = S[1];
+                        txtFromName.Text = KeyValue[1];
                     }
-                    if (S[0] == "FromEmail")
+                    if (KeyValue[0] == "FromEmail")
                     {
-                        txtFromEmail.Text = S[1];
+                        txtFromEmail.Text = KeyValue[1];
                     }
-                    if (S[0] == "ReplyTo")
+                    if (KeyValue[0] == "ReplyTo")
                     {
-                        txtReplyTo.Text = S[1];
+                        txtReplyTo.Text = KeyValue[1];
                     }
                 }
             }
@@ -439,9 +439,9 @@ namespace SMTPBulkMailer
                 smtp.Credentials = new NetworkCredential(Common.AuthUser, Common.AuthPassword);
             }
 
-            List<string> Placeholder1 = Common.FindPlaceholders(Common.Subject);
-            List<string> Placeholder2 = Common.FindPlaceholders(Common.BodyText);
-            List<string> Placeholder3 = Common.FindPlaceholders(Common.BodyHTML);
+            List<string> SubjectPlaceholders = Common.FindPlaceholders(Common.Subject);
+            List<string> TextBodyPlaceholders = Common.FindPlaceholders(Common.BodyText);
+            List<string> HTMLBodyPlaceholders = Common.FindPlaceholders(Common.BodyHTML);
 
             string MailSubject;
             string MailBodyHTML;
@@ -496,9 +496,9 @@ namespace SMTPBulkMailer
                 // Each row starts again from the template text, so replacements never build on the
                 // previous recipient's values.
                 MailSubject = Common.Subject;
-                if (Placeholder1.Count > 0)
+                if (SubjectPlaceholders.Count > 0)
                 {
-                    foreach (string p in Placeholder1)
+                    foreach (string p in SubjectPlaceholders)
                     {
                         // Reading a placeholder that names no column throws. The empty catch
                         // leaves that placeholder in the text as typed, and the row is still sent.
@@ -516,9 +516,9 @@ namespace SMTPBulkMailer
                 MailBodyHTML = Common.BodyHTML;
                 // An empty HTML template is not searched. It stays empty, and that selects the
                 // text-only branch below.
-                if (Placeholder3.Count > 0 && !string.IsNullOrEmpty(MailBodyHTML))
+                if (HTMLBodyPlaceholders.Count > 0 && !string.IsNullOrEmpty(MailBodyHTML))
                 {
-                    foreach (string p in Placeholder3)
+                    foreach (string p in HTMLBodyPlaceholders)
                     {
                         try
                         {
@@ -531,9 +531,9 @@ namespace SMTPBulkMailer
                 }
 
                 MailBodyText = Common.BodyText;
-                if (Placeholder2.Count > 0)
+                if (TextBodyPlaceholders.Count > 0)
                 {
-                    foreach (string p in Placeholder2)
+                    foreach (string p in TextBodyPlaceholders)
                     {
                         try
                         {
@@ -891,20 +891,20 @@ namespace SMTPBulkMailer
                         l.MouseLeftButtonUp += lbl_MouseLeftButtonUp;
                         sp.Children.Add(l);
                         
-                        Image l9 = new Image();
-                        l9.VerticalAlignment = VerticalAlignment.Center;
-                        l9.Width = 12;
-                        l9.Height = 12;
-                        l9.Margin = new Thickness(5, 0, 0, 0);
-                        l9.Cursor = Cursors.Hand;
-                        l9.Tag = s;
+                        Image img = new Image();
+                        img.VerticalAlignment = VerticalAlignment.Center;
+                        img.Width = 12;
+                        img.Height = 12;
+                        img.Margin = new Thickness(5, 0, 0, 0);
+                        img.Cursor = Cursors.Hand;
+                        img.Tag = s;
                         var bi = new System.Windows.Media.Imaging.BitmapImage();
                         bi.BeginInit();
                         bi.UriSource = new Uri("pack://application:,,,/SMTPBulkMailer;component/Images/cross.png");
                         bi.EndInit();
-                        l9.Source = bi;
-                        l9.MouseLeftButtonUp += img_MouseLeftButtonUp;
-                        sp.Children.Add(l9);
+                        img.Source = bi;
+                        img.MouseLeftButtonUp += img_MouseLeftButtonUp;
+                        sp.Children.Add(img);
                         
                         spAttachments.Children.Add(sp);
                     }
