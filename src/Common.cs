@@ -114,7 +114,7 @@ namespace SMTPBulkMailer
         /// </summary>
         public static string FromEmail;
         /// <summary>
-        /// #Reply-To address
+        /// Reply-To address
         /// </summary>
         public static string ReplyTo;
         /// <summary>
@@ -210,10 +210,10 @@ namespace SMTPBulkMailer
         }
 
         /// <summary>
-        /// Finds placeholders from a string. Placeholders must match Column headers from Recipiens data table and be within curly brackets 
+        /// Finds placeholders from a string. Placeholders must match Column headers from Recipients data table and be within curly brackets 
         /// </summary>
         /// <param name="Text">Text where placeholders may be found</param>
-        /// <returns>Plalceholders found</returns>
+        /// <returns>Placeholders found</returns>
         public static List<string> FindPlaceholders(string Text)
         {
             List<string> Placeholders=new List<string>();

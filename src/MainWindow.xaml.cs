@@ -263,7 +263,7 @@ namespace SMTPBulkMailer
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 MessageBox.Show("Settings can not be loaded!", "SMTP Bulk Mailer", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
@@ -697,7 +697,7 @@ namespace SMTPBulkMailer
 
             this.lblProcessProgress.Content = string.Format("{0}/{1} Processed", ProcessedEmails.ToString(), Common.Recipients.Rows.Count.ToString());
             // The percentage is over all rows. For example, 3 of 8 processed shows "37.5% done".
-            this.Title = "SMTP Bulk Mailer - " + Math.Round(100.0 * ProcessedEmails / (Common.Recipients.Rows.Count * 1.0), 2).ToString() + "% done"; 
+            this.Title = "SMTP Bulk Mailer - " + Math.Round(100.0 * ProcessedEmails / Common.Recipients.Rows.Count, 2).ToString() + "% done"; 
         }
 
         private void btnSend_Click(object sender, RoutedEventArgs e)
@@ -756,9 +756,9 @@ namespace SMTPBulkMailer
                     spRecipientButtons.IsEnabled = false;
                     btnPreview.IsEnabled = false;
 
-                    // Index 2 is the Recipients tab. The switch is queued on the dispatcher so it
-                    // happens after this click handler returns.
-                    this.Dispatcher.BeginInvoke((Action)(() => { tcMain.SelectedIndex = 2; }));
+                    // The switch to the Recipients tab is queued on the dispatcher so it happens
+                    // after this click handler returns.
+                    this.Dispatcher.BeginInvoke((Action)(() => { tcMain.SelectedItem = tiRecipients; }));
                     btnPause.Visibility = Visibility.Visible;
                     this.lblProcessProgress.Content = string.Format("0/{0} Processed", Common.Recipients.Rows.Count.ToString());
                     this.lblProcessProgress.Visibility = Visibility.Visible;                    
@@ -818,7 +818,7 @@ namespace SMTPBulkMailer
                                     }
                                     else
                                     {
-                                        sw.Write(dr[i].ToString());
+                                        sw.Write(value);
                                     }
                                 }
                                 if (i < Common.Recipients.Columns.Count - 1)
