@@ -814,12 +814,8 @@ namespace SMTPBulkMailer
                                     if (value.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) >= 0)
                                     {
                                         value = String.Format("\"{0}\"", value.Replace("\"", "\"\""));
-                                        sw.Write(value);
                                     }
-                                    else
-                                    {
-                                        sw.Write(value);
-                                    }
+                                    sw.Write(value);
                                 }
                                 if (i < Common.Recipients.Columns.Count - 1)
                                 {
